@@ -1,0 +1,9 @@
+namespace TouchSocket.Core
+{
+    /// <summary>
+    /// 打包行为
+    /// </summary>
+    enum PackageBehavior
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace TouchSocket.Core
+{
+    /// <summary>
+    /// 属性生成选项
+    /// </summary>
+    enum PropertyGenerationOptions
+    {
+    }
+}
