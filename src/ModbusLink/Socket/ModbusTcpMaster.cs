@@ -397,7 +397,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // 返回成功响应
             var resp = ModbusResponse<TData>.Success(
                 data: null, // 写入操作不返回数据
-                requestPdu: mbap.Concat(pdu).ToArray(),
+                requestPdu: mbap.Concat(pduBuilded).ToArray(),
                 responsePdu: response,
                 rawResponsePdu: string.Empty
             );
@@ -580,15 +580,15 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
         }
 
         var mbap = new byte[] { (byte)(tid >> 8), (byte)(tid & 0xFF), 0x00, 0x00, 0x00, 0x00, 0x00 };
-        // The length field counts the unit byte at mbap[6] plus the whole pdu array, which itself
-        // begins with the device address. A 6-byte read pdu therefore gives a length of 7 and a
-        // 13-byte frame on the wire.
-        var lenField = (ushort)(1 + pdu.Length); // 单元ID + PDU
+        // The pdu begins with the device address, which goes into mbap[6] and is left out of the
+        // pdu returned. The length field counts unit id, function code and data, so a 6-byte read
+        // pdu gives a length of 6 and a 12-byte frame on the wire.
+        var lenField = (ushort)pdu.Length; // 单元ID + 功能码 + 数据
         mbap[4] = (byte)(lenField >> 8);
         mbap[5] = (byte)(lenField & 0xFF);
         // Copies the first pdu byte into the header, so pdu must hold at least one byte.
         mbap[6] = pdu[0]; // 单元 / 设备ID
-        return (mbap, pdu);
+        return (mbap, pdu[1..]);
     }
 
     private static byte[] CombineMbapPdu(byte[] mbap, byte[] pdu)
