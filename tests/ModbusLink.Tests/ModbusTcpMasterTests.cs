@@ -100,7 +100,8 @@ public class ModbusTcpMasterTests
     {
         async Task<(byte Quantity, T Value)> Read<T>(string data) where T : unmanaged
         {
-            var (request, response) = await Exchange($"0000 0000 {3 + data.Replace(" ", "").Length / 2:X4} 01 03 {data.Replace(" ", "").Length / 2:X2} {data}",
+            var count = Hex(data).Length;
+            var (request, response) = await Exchange($"0000 0000 {3 + count:X4} 01 03 {count:X2} {data}",
                 m => m.ReadHoldingRegisters(new ModbusRequest<T> { DeviceAdd = 1, StartAdd = 0, DataLen = 1 }));
             Assert.Equal(ModbusResponseStatus.Success, response.Status);
             return (request[^1], Assert.Single(response.Data));
