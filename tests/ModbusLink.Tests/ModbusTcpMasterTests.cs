@@ -112,6 +112,32 @@ public class ModbusTcpMasterTests
         Assert.Equal(((byte)2, 65538u), await Read<uint>("0001 0002"));
         Assert.Equal(((byte)2, 1.0f), await Read<float>("3F80 0000"));
         Assert.Equal(((byte)4, 1.0), await Read<double>("3FF0 0000 0000 0000"));
+        Assert.Equal(((byte)1, (byte)0x2A), await Read<byte>("002A"));
+    }
+
+    [Fact]
+    public async Task ConcurrentReadsOnOneMasterEachGetTheirOwnReply()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        // The device answers each FC03 request in turn with its start address as the register value.
+        var device = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var request = new byte[12];
+            while (await stream.ReadAtLeastAsync(request, 12, throwOnEndOfStream: false) == 12)
+                await stream.WriteAsync(new byte[] { request[0], request[1], 0, 0, 0, 5, 1, 3, 2, request[8], request[9] });
+        });
+        using (var socket = new TcpSocket("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+        {
+            var master = new ModbusTcpMaster(socket);
+            var responses = await Task.WhenAll(Enumerable.Range(0, 20).Select(i =>
+                master.ReadHoldingRegisters(new ModbusRequest<ushort> { DeviceAdd = 1, StartAdd = (ushort)i, DataLen = 1 })));
+            Assert.All(responses, (response, i) => Assert.Equal(new ushort[] { (ushort)i }, response.Data));
+        }
+        await device;
+        listener.Stop();
     }
 
     [Fact]

@@ -16,6 +16,9 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
     // 线程锁，确保事务ID的线程安全
     private readonly object _lockObject = new();
 
+    // 请求锁，确保每个请求与其响应成对收发
+    private readonly SemaphoreSlim _requestLock = new(1, 1);
+
 
     /// <summary>
     /// 读取线圈状态（功能码 01）
@@ -604,11 +607,13 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
     /// </summary>
     private async Task<byte[]> SendRequest(byte[] mbap, byte[] pdu)
     {
-        return await Task.Run(async () =>
+        // _requestLock is held from the write until the reply is read, so concurrent calls take
+        // turns on the connection and each reads its own reply.
+        await _requestLock.WaitAsync().ConfigureAwait(false);
+        var exchange = Task.Run(async () =>
         {
             // The same lock guards the transaction counter, so id assignment and frame writes are
-            // serialized against each other. await cannot appear inside a lock block, so the
-            // response is read after the lock is released.
+            // serialized against each other.
             lock (_lockObject)
             {
                 if (!_socket?.IsOpen ?? false)
@@ -652,6 +657,8 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             Array.Copy(pduResp, 0, full, 1, pduLen);
             return full; // 返回包含单元ID的 PDU，供上层解析
         });
+        _ = exchange.ContinueWith(_ => _requestLock.Release(), TaskScheduler.Default);
+        return await exchange;
     }
 
     // 精确读取辅助
@@ -770,6 +777,14 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
                 bytes[0] = response[startIndex + (dataIndex + 3) * 2 + 1];
                 var value = BitConverter.ToDouble(bytes, 0);
                 result[i] = (TData)(object)value;
+            }
+        }
+        else if (typeof(TData) == typeof(byte))
+        {
+            // byte 类型，取每个寄存器的低字节（写入时高字节补零）
+            for (int i = 0; i < count; i++)
+            {
+                result[i] = (TData)(object)response[startIndex + i * 2 + 1];
             }
         }
         else
