@@ -73,13 +73,12 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
                 // This test runs before the function code test because an exception reply carries
                 // 0x80 | FC (0x81 for a coil read) and would otherwise fail as a mismatch. Byte 2
                 // holds the exception code that becomes the status.
-                var exceptionResponse = ModbusResponse<bool>.ProtocolError(
+                return ModbusResponse<bool>.ProtocolError(
                     (ModbusResponseStatus)response[2],
                     requestPdu: mbap.Concat(pdu).ToArray(),
                     responsePdu: response,
                     rawResponsePdu: string.Empty
                 );
-                return exceptionResponse;
             }
 
             // 检查响应长度
@@ -90,23 +89,20 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             if (response[0] != request.DeviceAdd || response[1] != 0x01)
                 throw new InvalidOperationException($"响应数据错误: 设备地址={response[0]}, 功能码={response[1]}");
 
-            var resp = ModbusResponse<bool>.Success(
+            return ModbusResponse<bool>.Success(
                 data: ParseCoils(response, request.DataLen),
                 requestPdu: mbap.Concat(pdu).ToArray(),
                 responsePdu: response,
                 rawResponsePdu: string.Empty
                 );
-
-            return resp;
         }
         catch (Exception ex)
         {
             // 返回错误响应
-            var exResp = ModbusResponse<bool>.CommunicationError(
+            return ModbusResponse<bool>.CommunicationError(
                 error: ex,
                 rawResponsePdu: string.Empty
                 );
-            return exResp;
         }
     }
 
@@ -154,13 +150,12 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // 检查异常响应
             if (response.Length >= 3 && (response[1] & 0x80) != 0)
             {
-                var exceptionResponse = ModbusResponse<bool>.ProtocolError(
+                return ModbusResponse<bool>.ProtocolError(
                     (ModbusResponseStatus)response[2],
                     mbap.Concat(pdu).ToArray(),
                     response,
                     string.Empty
                 );
-                return exceptionResponse;
             }
 
             // 检查响应长度
@@ -173,21 +168,18 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
 
             // The data echoes the values sent, not anything read back. Only the reply's device
             // address is checked, not its function code.
-            var resp = ModbusResponse<bool>.Success(
+            return ModbusResponse<bool>.Success(
                 request.DataValues,
                 requestPdu: mbap.Concat(pdu).ToArray(),
                 responsePdu: response,
                 rawResponsePdu: string.Empty);
-
-            return resp;
         }
         catch (Exception ex)
         {
             // 返回错误响应
-            var exResp = ModbusResponse<bool>.CommunicationError(
+            return ModbusResponse<bool>.CommunicationError(
                 error: ex,
                 rawResponsePdu: string.Empty);
-            return exResp;
         }
     }
 
@@ -222,13 +214,12 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // 检查异常响应
             if (response.Length >= 3 && (response[1] & 0x80) != 0)
             {
-                var exceptionResponse = ModbusResponse<TData>.ProtocolError(
+                return ModbusResponse<TData>.ProtocolError(
                     (ModbusResponseStatus)response[2],
                     mbap.Concat(pdu).ToArray(),
                     response,
                     string.Empty
                 );
-                return exceptionResponse;
             }
 
             // 检查响应长度
@@ -253,11 +244,10 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
         catch (Exception ex)
         {
             // 返回错误响应
-            var resp = ModbusResponse<TData>.CommunicationError(
+            return ModbusResponse<TData>.CommunicationError(
                 error: ex,
                 rawResponsePdu: string.Empty
             );
-            return resp;
         }
     }
 
@@ -290,13 +280,12 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // 检查异常响应
             if (response.Length >= 3 && (response[1] & 0x80) != 0)
             {
-                var exceptionResponse = ModbusResponse<TData>.ProtocolError(
+                return ModbusResponse<TData>.ProtocolError(
                     (ModbusResponseStatus)response[2],
                     mbap.Concat(pdu).ToArray(),
                     response,
                     string.Empty
                 );
-                return exceptionResponse;
             }
 
             // 检查响应长度
@@ -321,11 +310,10 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
         catch (Exception ex)
         {
             // 返回错误响应
-            var resp = ModbusResponse<TData>.CommunicationError(
+            return ModbusResponse<TData>.CommunicationError(
                 error: ex,
                 rawResponsePdu: string.Empty
             );
-            return resp;
         }
     }
 
@@ -367,8 +355,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
                 // 8 data bytes and a 15-byte pdu.
                 foreach (var val in request.DataValues)
                 {
-                    var regs = ConvertToRegisters(val);
-                    allRegisters.AddRange(regs);
+                    allRegisters.AddRange(ConvertToRegisters(val));
                 }
                 pdu = BuildWriteMultipleRegistersPdu(request.DeviceAdd, request.StartAdd, allRegisters.ToArray());
             }
@@ -380,13 +367,12 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // 检查异常响应
             if (response.Length >= 3 && (response[1] & 0x80) != 0)
             {
-                var exceptionResponse = ModbusResponse<TData>.ProtocolError(
+                return ModbusResponse<TData>.ProtocolError(
                     (ModbusResponseStatus)response[2],
                     mbap.Concat(pduBuilded).ToArray(),
                     response,
                     string.Empty
                 );
-                return exceptionResponse;
             }
 
             // 检查响应长度
@@ -398,22 +384,20 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
                 throw new InvalidOperationException($"响应设备地址错误: {response[0]}");
 
             // 返回成功响应
-            var resp = ModbusResponse<TData>.Success(
+            return ModbusResponse<TData>.Success(
                 data: null, // 写入操作不返回数据
                 requestPdu: mbap.Concat(pduBuilded).ToArray(),
                 responsePdu: response,
                 rawResponsePdu: string.Empty
             );
-            return resp;
         }
         catch (Exception ex)
         {
             // 返回错误响应
-            var exResp = ModbusResponse<TData>.CommunicationError(
+            return ModbusResponse<TData>.CommunicationError(
                 error: ex,
                 rawResponsePdu: string.Empty
             );
-            return exResp;
         }
     }
     private (byte[], byte[] ) BuildReadPdu(byte deviceAddress, byte functionCode, ushort startAddress, ushort quantity)
