@@ -666,10 +666,10 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
     /// </summary>
     private TData[] ParseRegisterData<TData>(byte[] response, int startIndex, int count) where TData : unmanaged
     {
-        var dataLen = (ushort)(this.GetRegisterCount<TData>());
-        // count is a register count, so the result holds count / dataLen values. For example, 6
-        // registers read as float give 3 values.
-        var result = new TData[count / dataLen];
+        var registerCount = GetRegisterCount<TData>();
+        // count is a register count, so the result holds count / registerCount values. For
+        // example, 6 registers read as float give 3 values.
+        var result = new TData[count / registerCount];
         // 根据数据类型解析寄存器值
         if (typeof(TData) == typeof(ushort))
         {
@@ -695,7 +695,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // uint 类型，读取32位无符号整数（跨两个寄存器）
             for (int i = 0; i < result.Length; i++)
             {
-                var dataIndex = i * dataLen;
+                var dataIndex = i * registerCount;
                 // 高寄存器在前
                 var high = (ushort)((response[startIndex + dataIndex * 2] << 8) | response[startIndex + dataIndex * 2 + 1]);
                 // 低寄存器在后
@@ -711,7 +711,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // int 类型，读取32位有符号整数（跨两个寄存器）
             for (int i = 0; i < result.Length; i++)
             {
-                var dataIndex = i * dataLen;
+                var dataIndex = i * registerCount;
                 // 高寄存器在前
                 var high = (ushort)((response[startIndex + dataIndex * 2] << 8) | response[startIndex + dataIndex * 2 + 1]);
                 // 低寄存器在后
@@ -727,7 +727,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             // float 类型，读取32位浮点数（跨两个寄存器）
             for (int i = 0; i < result.Length; i++)
             {
-                var dataIndex = i * dataLen;
+                var dataIndex = i * registerCount;
                 // 按小端序读取4个字节
                 var bytes = new byte[4];
                 // Words come high word first, and each word high byte first. The bytes are stored
@@ -748,7 +748,7 @@ public class ModbusTcpMaster(ISocket connection) : IModbusTcpMaster
             {
                 // This uses the same order as float, spread over four registers. 0x3FF0, 0, 0, 0
                 // gives 1.0.
-                int dataIndex = i * 4; // double 占用4个寄存器
+                int dataIndex = i * registerCount; // double 占用4个寄存器
                 // 按小端序读取8个字节
                 var bytes = new byte[8];
                 bytes[7] = response[startIndex + dataIndex * 2];
